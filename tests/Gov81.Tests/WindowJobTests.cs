@@ -34,7 +34,7 @@ namespace GarbeLia.Gov81.Tests
         {
             app.ToDeck();
             Assert.Equal("\"81 3\"", app.Script("document.querySelectorAll('#nodes button').length + ' ' + document.querySelectorAll('#portals button').length"));
-            Assert.Equal("\"N40 Node 40 false\"", app.Script("openNodeDrawer('N40'); " + AppWindow.DrawerId + " + ' ' + document.getElementById('drawer-name').textContent + ' ' + document.getElementById('drawer').hidden"));
+            Assert.Equal("\"N40 Node 40 false\"", app.Script("openNodeDrawer('N40'); " + AppWindow.DrawerId + " + ' ' + document.getElementById('drawer-name').textContent + ' ' + document.getElementById('drawer').hasAttribute('hidden')"));
         }
 
         [Fact]
