@@ -60,7 +60,7 @@ namespace Microsoft.Web.WebView2.WinForms
             using (Font titleFont = new Font(Font.FontFamily, 14f, FontStyle.Bold))
             using (Brush brush = new SolidBrush(ForeColor))
             {
-                graphics.DrawString(document.Title ?? CoreWebView2.Source, titleFont, brush, new RectangleF(12, 12, width, 30));
+                graphics.DrawString(string.IsNullOrEmpty(document.Title) ? CoreWebView2.Source : document.Title, titleFont, brush, new RectangleF(12, 12, width, 30));
                 graphics.DrawString(text, Font, brush, new RectangleF(12, 48, width, ClientSize.Height - 60));
             }
         }
