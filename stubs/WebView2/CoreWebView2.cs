@@ -17,7 +17,6 @@ using AngleSharp.Dom;
 using AngleSharp.Html.Dom.Events;
 using AngleSharp.Html.Parser;
 using AngleSharp.Io;
-using AngleSharp.Js;
 using AngleSharp.Scripting;
 using Jint;
 using Jint.Native;
