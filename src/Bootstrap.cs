@@ -66,7 +66,7 @@ namespace GarbeLia.Gov81
                     if (string.Equals(args[i], "--self-test", StringComparison.OrdinalIgnoreCase))
                     {
                         selfTest = true;
-                        if (i + 1 < args.Length) selfTestShot = args[i + 1];
+                        if (i + 1 < args.Length) selfTestShot = args[++i];
                     }
                     else if (!string.IsNullOrWhiteSpace(args[i])) uri = args[i];
                 }
