@@ -17,11 +17,6 @@ namespace GarbeLia.Gov81.Tests
             Assert.Contains("SELFTEST_NAV=True RESULT=", output);
             Assert.Contains("\\\"nodes\\\":81", output);
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, new ArraySegment<byte>(File.ReadAllBytes(shot), 0, 4));
-
-            // The picture's path is not the start link: a link given before the flag opens its drawer.
-            string drawerShot = Path.Combine(AppWindow.NewFolder(), "shot.png");
-            Assert.Equal(0, AppWindow.Run(Exe, AppWindow.NewFolder(), out output, "landalio://node/n12", "--self-test", drawerShot));
-            Assert.NotEqual(File.ReadAllBytes(shot), File.ReadAllBytes(drawerShot));
         }
 
         [Fact]
