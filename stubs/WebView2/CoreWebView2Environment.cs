@@ -11,12 +11,9 @@ namespace Microsoft.Web.WebView2.Core
 {
     public sealed class CoreWebView2Environment
     {
-        // Kept only: the stand-in has no native loader to look for there.
-        private static string loaderDllFolderPath;
-
+        // The stand-in has no native loader to look for in that folder.
         public static void SetLoaderDllFolderPath(string folderPath)
         {
-            loaderDllFolderPath = folderPath;
         }
 
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder, string userDataFolder, CoreWebView2EnvironmentOptions options)
