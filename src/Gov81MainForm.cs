@@ -253,8 +253,7 @@ namespace GarbeLia.Gov81
             {
                 await Task.Delay(700);
                 string script = "JSON.stringify({ ok: !!(window.GOV81_DATA && window.GOV81_DATA.nodes), nodes: window.GOV81_DATA ? window.GOV81_DATA.nodes.length : 0, portals: window.GOV81_DATA ? window.GOV81_DATA.portals.length : 0, bridge: !!(window.Gov81NativeBridge && window.Gov81NativeBridge.platform === 'windows-x64'), title: document.title })";
-                string res = await webView.CoreWebView2.ExecuteScriptAsync(script);
-                string payload = res;
+                string payload = await webView.CoreWebView2.ExecuteScriptAsync(script);
 
                 if (!string.IsNullOrWhiteSpace(selfTestShot))
                 {
